@@ -1,0 +1,7 @@
+using System.Windows.Forms;
+
+namespace HugeLauncher.Ui
+{
+    internal enum SteveMode { Idle, Acting }
+
+}
