@@ -329,7 +329,7 @@ namespace HugeLauncher
             if (fails.Count > 0) throw new Exception("有 " + fails.Count + " 个运行时文件下载失败: " + fails[0]);
         }
 
-        static DownloadTask LibToTask(Dictionary<string, object> lib)
+        internal static DownloadTask LibToTask(Dictionary<string, object> lib)
         {
             object dlObj;
             if (lib.TryGetValue("downloads", out dlObj) && dlObj != null)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Threading;
-using System.Windows.Shapes;
 
 namespace HugeLauncher.Ui
 {
