@@ -251,7 +251,7 @@ namespace HugeLauncher.Ai
             try
             {
                 string body = "{\"hash\":\"" + Sha1Of(jarPath) + "\",\"algorithm\":\"sha1\"}";
-                var req = (HttpWebRequest)WebRequest.Create("https://api.modrinth.com/v2/version_file");
+                var req = (HttpWebRequest)WebRequest.Create(Net.Map("https://api.modrinth.com/v2/version_file"));
                 req.Method = "POST"; req.ContentType = "application/json";
                 req.UserAgent = "HugeGoingLauncher/3.0"; req.Timeout = 30000;
                 byte[] data = Encoding.UTF8.GetBytes(body);

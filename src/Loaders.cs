@@ -201,7 +201,6 @@ namespace HugeLauncher
             string id = GameCore.NextAvailableId(baseId);
             json["id"] = id;
             json["inheritsFrom"] = mcVersion;
-            json.Remove("jar");
             string dir = Paths.VersionDir(id);
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, id + ".json"), ser.Serialize(json), new UTF8Encoding(false));

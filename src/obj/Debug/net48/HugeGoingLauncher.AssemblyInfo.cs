@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("HugeGoingLauncher")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+044376da790cc25741e6197132f4724bfeb07afc")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+2165857a2d051301296625d1c851022318e25033")]
 [assembly: System.Reflection.AssemblyProductAttribute("HugeGoingLauncher")]
 [assembly: System.Reflection.AssemblyTitleAttribute("HugeGoingLauncher")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
