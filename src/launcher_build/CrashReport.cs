@@ -264,13 +264,16 @@ namespace HugeLauncher {
             if (File.Exists(destZip)) File.Delete(destZip);
 
             using (ZipArchive zip = ZipFile.Open(destZip, ZipArchiveMode.Create)) {
-                AddFileEntry(zip, Path.Combine(instDir, "logs", "latest.log"), "游戏日志.txt");
+                // 启动器自身出错时没有实例目录，只打包启动器日志与环境信息
+                if (!String.IsNullOrEmpty(instDir)) {
+                    AddFileEntry(zip, Path.Combine(instDir, "logs", "latest.log"), "游戏日志.txt");
 
-                var crash = NewestFile(Path.Combine(instDir, "crash-reports"), "crash-*.txt", TimeSpan.FromDays(1));
-                AddFileEntry(zip, crash, "崩溃报告.txt");
+                    var crash = NewestFile(Path.Combine(instDir, "crash-reports"), "crash-*.txt", TimeSpan.FromDays(1));
+                    AddFileEntry(zip, crash, "崩溃报告.txt");
 
-                var jvm = NewestFile(instDir, "hs_err_pid*.log", TimeSpan.FromDays(1));
-                AddFileEntry(zip, jvm, "JVM崩溃日志.log");
+                    var jvm = NewestFile(instDir, "hs_err_pid*.log", TimeSpan.FromDays(1));
+                    AddFileEntry(zip, jvm, "JVM崩溃日志.log");
+                }
 
                 if (!String.IsNullOrEmpty(versionId)) {
                     var json = Path.Combine(Paths.VersionDir(versionId), versionId + ".json");

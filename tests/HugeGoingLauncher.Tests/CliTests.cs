@@ -33,5 +33,55 @@ namespace HugeGoingLauncher.Tests
             Assert.Equal(2, Stubs.RunCli(root, "--cli --download", out log));
             Assert.Contains("缺少 --version", log);
         }
+
+        [Fact]
+        public void ListVersionsLogsInstalledVersions()
+        {
+            string root = Stubs.NewRoot(), log;
+            Stubs.InstallVanilla("1.20.1");
+            Assert.Equal(0, Stubs.RunCli(root, "--cli --list-versions", out log));
+            Assert.Contains("已安装: 1.20.1", log);
+        }
+
+        [Fact]
+        public void LaunchStartsJavaWithLaunchArgsAndRemembersUser()
+        {
+            string root = Stubs.NewRoot(), log;
+            Stubs.InstallVanilla("1.20.1");
+            Assert.Equal(0, Stubs.RunCli(root, "--cli --launch --version 1.20.1 --user Alex", out log));
+            Assert.Contains("启动 1.20.1 (玩家: Alex", log);
+            string args = File.ReadAllText(Path.Combine(root, ".minecraft", "launch.args"));
+            Assert.Contains("net.minecraft.client.main.Main", args);
+            Assert.DoesNotContain("--demo", args);            // 带 features 的规则不生效
+            Assert.DoesNotContain("-XstartOnFirstThread", args); // 仅 macOS 的参数
+            string latest = Path.Combine(root, ".minecraft", "instances", "1.20.1", "logs", "latest.log");
+            for (int i = 0; i < 100 && !File.Exists(latest); i++) System.Threading.Thread.Sleep(100);
+            Assert.Contains("Setting user: Alex", File.ReadAllText(latest));
+            Assert.Contains("\"Alex\"", File.ReadAllText(Path.Combine(root, "HGL", "config.json")));
+        }
+
+        [Fact]
+        public void StartupMigratesOldLoaderIds()
+        {
+            Stubs.NewRoot();
+            foreach (var id in new[] { "fabric-loader-0.15.0-1.20.1", "1.20.1-forge-47.2.0", "neoforge-20.4.237" })
+            {
+                Directory.CreateDirectory(Paths.VersionDir(id));
+                string inherits = id.StartsWith("neoforge") ? "1.20.4" : "1.20.1";
+                File.WriteAllText(Path.Combine(Paths.VersionDir(id), id + ".json"), "{\"id\":\"" + id + "\",\"inheritsFrom\":\"" + inherits + "\"}");
+            }
+            Directory.CreateDirectory(Paths.InstanceDir("fabric-loader-0.15.0-1.20.1"));
+            Directory.CreateDirectory(Paths.InstanceDir("pack"));
+            File.WriteAllText(Path.Combine(Paths.InstanceDir("pack"), "hgl-instance.txt"), "fabric-loader-0.15.0-1.20.1");
+
+            var moved = GameCore.MigrateLoaderVersionIds();
+
+            Assert.Equal("1.20.1-fabric-0.15.0", moved["fabric-loader-0.15.0-1.20.1"]);
+            Assert.Equal("1.20.4-neoforge-20.4.237", moved["neoforge-20.4.237"]);
+            Assert.False(moved.ContainsKey("1.20.1-forge-47.2.0"));   // 已是新式 ID
+            Assert.True(File.Exists(Path.Combine(Paths.VersionDir("1.20.1-fabric-0.15.0"), "1.20.1-fabric-0.15.0.json")));
+            Assert.True(Directory.Exists(Paths.InstanceDir("1.20.1-fabric-0.15.0")));
+            Assert.Equal("1.20.1-fabric-0.15.0", File.ReadAllText(Path.Combine(Paths.InstanceDir("pack"), "hgl-instance.txt")));
+        }
     }
 }
