@@ -1,0 +1,62 @@
+using System.Collections.Generic;
+using System.IO;
+using HugeLauncher;
+using Xunit;
+
+namespace HugeGoingLauncher.Tests
+{
+    // 资源详情页依赖的 Modrinth：搜索、资源安装、整合包
+    public class ModrinthTests
+    {
+        [Fact]
+        public void SearchFiltersByTypeQueryAndGameVersion()
+        {
+            Stubs.NewRoot();
+            var hits = Modrinth.Search("mod", "chat", "1.20.1");
+            Assert.Equal(new[] { "betterchat", "chatlib" }, hits.ConvertAll(h => h.Slug).ToArray());
+            Assert.Empty(Modrinth.Search("mod", "chat", "1.12.2"));
+            Assert.Equal("faithful", Modrinth.Search("resourcepack", "", "1.12.2")[0].Slug);
+        }
+
+        [Fact]
+        public void InstallResourceAlsoInstallsRequiredMod()
+        {
+            Stubs.NewRoot();
+            Modrinth.InstallResource("mod", "betterchat", "1.20.1", "fabric", "inst", s => { });
+            string mods = Path.Combine(Paths.InstanceDir("inst"), "mods");
+            Assert.True(File.Exists(Path.Combine(mods, "betterchat-2.0.0.jar")));
+            Assert.True(File.Exists(Path.Combine(mods, "chatlib-1.1.0.jar")));
+        }
+
+        [Fact]
+        public void InstallResourceFileInstallsTheChosenVersion()
+        {
+            Stubs.NewRoot();
+            var v = Modrinth.GetVersionList("faithful")[0];
+            Modrinth.InstallResourceFile("resourcepack", v, "1.12.2", "vanilla", "inst", s => { });
+            Assert.True(File.Exists(Path.Combine(Paths.InstanceDir("inst"), "resourcepacks", "faithful-1.20-r1.zip")));
+        }
+
+        [Fact]
+        public void ModpackInstallsFilesOverridesAndLaunchId()
+        {
+            Stubs.NewRoot();
+            Stubs.InstallVanilla("1.20.1");
+            Loaders.InstallFabric("1.20.1", "0.15.0", e => { });
+            string name = Modrinth.InstallModpack("adventure", null, e => { });
+            Assert.Equal("Adventure Pack", name);
+            string dir = Paths.InstanceDir(name);
+            Assert.True(File.Exists(Path.Combine(dir, "mods", "chatlib-1.1.0.jar")));
+            Assert.Equal("difficulty=hard", File.ReadAllText(Path.Combine(dir, "config", "adventure.txt")));
+            Assert.Equal("1.20.1-fabric-0.15.0", Modrinth.GetInstanceLaunchId(name));
+        }
+
+        [Fact]
+        public void ModpackIsRefusedWhenItsGameVersionIsMissing()
+        {
+            Stubs.NewRoot();
+            var ex = Assert.Throws<HglException>(() => Modrinth.InstallModpack("adventure", null, e => { }));
+            Assert.Contains("1.20.1", ex.Message);
+        }
+    }
+}
