@@ -311,10 +311,10 @@ namespace HugeLauncher
                 };
                 using (var proc = Process.Start(psi))
                 {
-                    string err = proc.StandardError.ReadToEndAsync().Result;
+                    var err = proc.StandardError.ReadToEndAsync();
                     proc.StandardOutput.ReadToEnd();
                     proc.WaitForExit();
-                    if (proc.ExitCode != 0) throw new Exception(mainClass + " 退出码 " + proc.ExitCode + " " + err);
+                    if (proc.ExitCode != 0) throw new Exception(mainClass + " 退出码 " + proc.ExitCode + " " + err.Result);
                 }
             }
         }

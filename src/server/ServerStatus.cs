@@ -1,4 +1,9 @@
+using System;
+using System.Diagnostics;
+using System.IO;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 
 namespace HugeLauncher
 {
@@ -12,10 +17,7 @@ namespace HugeLauncher
         public bool Pinned;
         public string Ver;
     }
-}
 
-namespace HugeLauncher
-{
     /// <summary>一次服务器状态查询（Server List Ping）的结果。</summary>
     internal class ServerPingResult
     {
@@ -35,10 +37,10 @@ namespace HugeLauncher
         const int TimeoutMs = 4000;
 
         // 在线程池里查询，结果回到调用 PingAsync 的线程（UI 线程）
-        public static void PingAsync(string address, System.Action<ServerPingResult> onResult)
+        public static void PingAsync(string address, Action<ServerPingResult> onResult)
         {
-            var ctx = System.Threading.SynchronizationContext.Current;
-            System.Threading.ThreadPool.QueueUserWorkItem(delegate
+            var ctx = SynchronizationContext.Current;
+            ThreadPool.QueueUserWorkItem(delegate
             {
                 ServerPingResult r = Ping(address);
                 if (ctx != null) ctx.Post(delegate { onResult(r); }, null);
@@ -58,26 +60,26 @@ namespace HugeLauncher
                 using (var client = new TcpClient())
                 {
                     var conn = client.BeginConnect(host, port, null, null);
-                    if (!conn.AsyncWaitHandle.WaitOne(TimeoutMs)) throw new System.TimeoutException("连接超时");
+                    if (!conn.AsyncWaitHandle.WaitOne(TimeoutMs)) throw new TimeoutException("连接超时");
                     client.EndConnect(conn);
                     client.ReceiveTimeout = TimeoutMs; client.SendTimeout = TimeoutMs;
                     var s = client.GetStream();
 
-                    var hs = new System.IO.MemoryStream();
+                    var hs = new MemoryStream();
                     WriteVarInt(hs, 0x00);
                     WriteVarInt(hs, 47);
-                    byte[] h = System.Text.Encoding.UTF8.GetBytes(host);
+                    byte[] h = Encoding.UTF8.GetBytes(host);
                     WriteVarInt(hs, h.Length); hs.Write(h, 0, h.Length);
                     hs.WriteByte((byte)(port >> 8)); hs.WriteByte((byte)port);
                     WriteVarInt(hs, 1);
                     SendPacket(s, hs.ToArray());
                     SendPacket(s, new byte[] { 0x00 });
 
-                    var body = new System.IO.MemoryStream(ReadPacket(s));
-                    if (ReadVarInt(body) != 0x00) throw new System.IO.InvalidDataException("状态响应无效");
+                    var body = new MemoryStream(ReadPacket(s));
+                    if (ReadVarInt(body) != 0x00) throw new InvalidDataException("状态响应无效");
                     byte[] js = new byte[ReadVarInt(body)];
                     ReadFull(body, js);
-                    var st = Json.Parse(System.Text.Encoding.UTF8.GetString(js));
+                    var st = Json.Parse(Encoding.UTF8.GetString(js));
                     r.VersionName = Json.Str(Json.Obj(st.ContainsKey("version") ? st["version"] : null), "name");
                     var players = Json.Obj(st.ContainsKey("players") ? st["players"] : null);
                     r.Online = (int)Json.Long(players, "online");
@@ -85,19 +87,19 @@ namespace HugeLauncher
                     r.Motd = st.ContainsKey("description") ? ChatText(st["description"]) : null;
                     string fav = Json.Str(st, "favicon");
                     if (fav != null && fav.StartsWith("data:image/png;base64,"))
-                        r.FaviconPng = System.Convert.FromBase64String(fav.Substring("data:image/png;base64,".Length));
+                        r.FaviconPng = Convert.FromBase64String(fav.Substring("data:image/png;base64,".Length));
 
-                    var sw = System.Diagnostics.Stopwatch.StartNew();
+                    var sw = Stopwatch.StartNew();
                     var ping = new byte[9];
                     ping[0] = 0x01;
-                    System.BitConverter.GetBytes(System.DateTime.UtcNow.Ticks).CopyTo(ping, 1);
+                    BitConverter.GetBytes(DateTime.UtcNow.Ticks).CopyTo(ping, 1);
                     SendPacket(s, ping);
                     ReadPacket(s);
                     r.LatencyMs = sw.ElapsedMilliseconds;
                     r.Ok = true;
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 r.Ok = false;
                 r.Error = "无法连接到服务器：" + ex.Message;
@@ -112,39 +114,39 @@ namespace HugeLauncher
             if (s != null) return s;
             var m = Json.Obj(o);
             if (m == null) return null;
-            var sb = new System.Text.StringBuilder(Json.Str(m, "text") ?? "");
+            var sb = new StringBuilder(Json.Str(m, "text") ?? "");
             var extra = Json.Arr(m.ContainsKey("extra") ? m["extra"] : null);
             if (extra != null) foreach (object e in extra) sb.Append(ChatText(e));
             return sb.ToString();
         }
 
-        static void SendPacket(System.IO.Stream s, byte[] data)
+        static void SendPacket(Stream s, byte[] data)
         {
-            var ms = new System.IO.MemoryStream();
+            var ms = new MemoryStream();
             WriteVarInt(ms, data.Length);
             ms.Write(data, 0, data.Length);
             s.Write(ms.ToArray(), 0, (int)ms.Length);
         }
 
-        static byte[] ReadPacket(System.IO.Stream s)
+        static byte[] ReadPacket(Stream s)
         {
             byte[] b = new byte[ReadVarInt(s)];
             ReadFull(s, b);
             return b;
         }
 
-        static void ReadFull(System.IO.Stream s, byte[] b)
+        static void ReadFull(Stream s, byte[] b)
         {
             int off = 0;
             while (off < b.Length)
             {
                 int n = s.Read(b, off, b.Length - off);
-                if (n <= 0) throw new System.IO.EndOfStreamException("服务器断开了连接");
+                if (n <= 0) throw new EndOfStreamException("服务器断开了连接");
                 off += n;
             }
         }
 
-        static void WriteVarInt(System.IO.Stream s, int v)
+        static void WriteVarInt(Stream s, int v)
         {
             uint u = (uint)v;
             do
@@ -156,17 +158,17 @@ namespace HugeLauncher
             } while (u != 0);
         }
 
-        static int ReadVarInt(System.IO.Stream s)
+        static int ReadVarInt(Stream s)
         {
             int v = 0, shift = 0;
             while (true)
             {
                 int b = s.ReadByte();
-                if (b < 0) throw new System.IO.EndOfStreamException("服务器断开了连接");
+                if (b < 0) throw new EndOfStreamException("服务器断开了连接");
                 v |= (b & 0x7F) << shift;
                 if ((b & 0x80) == 0) return v;
                 shift += 7;
-                if (shift > 35) throw new System.IO.InvalidDataException("VarInt 过长");
+                if (shift > 35) throw new InvalidDataException("VarInt 过长");
             }
         }
     }
