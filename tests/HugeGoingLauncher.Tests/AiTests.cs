@@ -89,7 +89,7 @@ namespace HugeGoingLauncher.Tests
             Directory.CreateDirectory(Paths.VersionDir(id));
             File.WriteAllText(Path.Combine(Paths.VersionDir(id), id + ".json"), "{\"id\":\"" + id + "\",\"inheritsFrom\":\"1.20.1\"}");
             string inst = Paths.InstanceDir(id), mods = Path.Combine(inst, "mods");
-            // 旧版 ChatLib 1.0.0 的 jar，改个本地文件名，只能靠 sha1 认出来
+            // 旧版 ChatLib 1.0.0 的 jar（本地文件名与 Modrinth 上的不同）
             var old = Modrinth.GetVersionList("chatlib").Find(v => v.VersionNumber == "1.0.0");
             Assert.True(Net.DownloadFile(new DownloadTask(old.File.Url, Path.Combine(mods, "chatlib-local.jar"), old.File.Sha1, old.File.Size), null) > 0);
             Directory.CreateDirectory(Path.Combine(inst, "crash-reports"));
