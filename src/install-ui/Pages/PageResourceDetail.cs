@@ -55,7 +55,7 @@ namespace HugeLauncher.Ui.Pages
             page.Children.Add(back);
 
             // ---------- 项目信息 ----------
-            var head = Card();
+            var head = PageInstanceSetup.Card();
             var row = new Grid();
             row.ColumnDefinitions.Add(UiHelpers.AutoCol());
             row.ColumnDefinitions.Add(UiHelpers.StarCol());
@@ -63,10 +63,10 @@ namespace HugeLauncher.Ui.Pages
             row.Children.Add(icon);
             var info = new StackPanel();
             titleText = new TextBlock { FontSize = 16, FontWeight = FontWeights.SemiBold, Foreground = Palette.B(Palette.Text) };
-            authorText = DimText("");
-            descText = DimText("");
+            authorText = PageInstanceSetup.DimText("");
+            descText = PageInstanceSetup.DimText("");
             descText.Margin = new Thickness(0, 6, 0, 0);
-            downloadText = DimText("");
+            downloadText = PageInstanceSetup.DimText("");
             downloadText.Margin = new Thickness(0, 6, 0, 0);
             info.Children.Add(titleText);
             info.Children.Add(authorText);
@@ -78,13 +78,13 @@ namespace HugeLauncher.Ui.Pages
             page.Children.Add(head);
 
             // ---------- 安装目标 ----------
-            var targetCard = Card();
+            var targetCard = PageInstanceSetup.Card();
             var ts = new StackPanel();
-            ts.Children.Add(Title("安装到版本"));
+            ts.Children.Add(PageInstanceSetup.Title("安装到版本"));
             targetCombo = new DarkComboBox { Width = 260, HorizontalAlignment = HorizontalAlignment.Left };
             targetCombo.SelectionChanged += delegate { if (versionsCache != null) BuildGroups(versionsCache); };
             ts.Children.Add(targetCombo);
-            targetHint = DimText("");
+            targetHint = PageInstanceSetup.DimText("");
             targetHint.Margin = new Thickness(0, 6, 0, 0);
             ts.Children.Add(targetHint);
             targetCard.Child = ts;
@@ -192,7 +192,7 @@ namespace HugeLauncher.Ui.Pages
         {
             groupsPanel.Children.Clear();
             groups.Clear();
-            var t = DimText(text);
+            var t = PageInstanceSetup.DimText(text);
             t.HorizontalAlignment = HorizontalAlignment.Center;
             t.Margin = new Thickness(0, 30, 0, 10);
             groupsPanel.Children.Add(t);
@@ -226,12 +226,12 @@ namespace HugeLauncher.Ui.Pages
             foreach (var g in groups) (Fits(g) ? fit : other).Add(g);
             if (fit.Count > 0)
             {
-                groupsPanel.Children.Add(Title("适配 " + Target));
+                groupsPanel.Children.Add(PageInstanceSetup.Title("适配 " + Target));
                 foreach (var g in fit) AddGroup(g, true);
             }
             if (other.Count > 0)
             {
-                groupsPanel.Children.Add(Title(fit.Count > 0 ? "其他版本" : "全部版本"));
+                groupsPanel.Children.Add(PageInstanceSetup.Title(fit.Count > 0 ? "其他版本" : "全部版本"));
                 foreach (var g in other) AddGroup(g, false);
             }
             groups = fit;
@@ -292,12 +292,12 @@ namespace HugeLauncher.Ui.Pages
             var info = new StackPanel();
             info.Children.Add(new TextBlock { Text = v.Name ?? v.VersionNumber, FontSize = 12.5, Foreground = Palette.B(Palette.Text), TextTrimming = TextTrimming.CharacterEllipsis });
             string date = v.DatePublished != null && v.DatePublished.Length >= 10 ? v.DatePublished.Substring(0, 10) : "";
-            info.Children.Add(DimText(v.VersionNumber + " · " + TypeText(v.VersionType) + " · " + date + " · " + ResourceUiUtil.FormatDownloads(v.Downloads) + " 次下载"));
+            info.Children.Add(PageInstanceSetup.DimText(v.VersionNumber + " · " + TypeText(v.VersionType) + " · " + date + " · " + ResourceUiUtil.FormatDownloads(v.Downloads) + " 次下载"));
             if (v.RequiredDeps.Count > 0)
             {
                 var names = new List<string>();
                 foreach (string d in v.RequiredDeps) { string n; names.Add(depNames.TryGetValue(d, out n) ? n : d); }
-                info.Children.Add(DimText("前置：" + string.Join("、", names.ToArray())));
+                info.Children.Add(PageInstanceSetup.DimText("前置：" + string.Join("、", names.ToArray())));
             }
             row.Children.Add(info);
             var btn = new FlatButton("安装");
@@ -399,33 +399,6 @@ namespace HugeLauncher.Ui.Pages
             if (g == null || g.Files.Count == 0) return null;
             picked = g.Files[0];
             return Install(picked, targetVersionId);
-        }
-
-        private static Border Card()
-        {
-            return new Border
-            {
-                Background = Palette.B(Palette.Panel), CornerRadius = new CornerRadius(8),
-                Padding = new Thickness(14), Margin = new Thickness(0, 0, 0, 10)
-            };
-        }
-
-        private static TextBlock Title(string s)
-        {
-            return new TextBlock
-            {
-                Text = s, FontSize = 13, FontWeight = FontWeights.SemiBold,
-                Foreground = Palette.B(Palette.Text), Margin = new Thickness(0, 4, 0, 8)
-            };
-        }
-
-        private static TextBlock DimText(string s)
-        {
-            return new TextBlock
-            {
-                Text = s, FontSize = 11,
-                Foreground = Palette.B(Palette.Dim), TextWrapping = TextWrapping.Wrap
-            };
         }
     }
 }

@@ -14,11 +14,7 @@ namespace HugeLauncher.Ui.Pages
             var stack = new StackPanel { Margin = new Thickness(16) };
             Children.Add(stack);
 
-            var card = new Border
-            {
-                Background = Palette.B(Palette.Panel), CornerRadius = new CornerRadius(8),
-                Padding = new Thickness(14), Margin = new Thickness(0, 0, 0, 10)
-            };
+            var card = PageInstanceSetup.Card();
             var info = new StackPanel();
             idText = new TextBlock { FontSize = 16, FontWeight = FontWeights.SemiBold, Foreground = Palette.B(Palette.Text) };
             infoText = new TextBlock { FontSize = 11, Foreground = Palette.B(Palette.Dim), Margin = new Thickness(0, 6, 0, 0) };

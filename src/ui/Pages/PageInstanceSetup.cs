@@ -167,7 +167,7 @@ namespace HugeLauncher.Ui.Pages
             catch (System.Exception ex) { Toast("保存失败: " + ex.Message); }
         }
 
-        private static Border Card()
+        internal static Border Card()
         {
             return new Border
             {
@@ -176,7 +176,7 @@ namespace HugeLauncher.Ui.Pages
             };
         }
 
-        private static TextBlock Title(string s)
+        internal static TextBlock Title(string s)
         {
             return new TextBlock
             {
@@ -185,7 +185,7 @@ namespace HugeLauncher.Ui.Pages
             };
         }
 
-        private static TextBlock DimText(string s)
+        internal static TextBlock DimText(string s)
         {
             return new TextBlock
             {
