@@ -132,7 +132,6 @@ namespace HugeLauncher
             }
             string id;
             Dictionary<string, object> profile;
-            var extracted = new List<string>();
             try
             {
                 using (var zip = ZipFile.OpenRead(installer))

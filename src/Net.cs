@@ -48,7 +48,7 @@ namespace HugeLauncher
             return b.TrimEnd('/') + "/" + url.Substring("https://".Length);
         }
 
-        public static HttpWebRequest Request(string url)
+        static HttpWebRequest Request(string url)
         {
             var req = (HttpWebRequest)WebRequest.Create(Map(url));
             req.UserAgent = "HugeGoingLauncher/3.0";
