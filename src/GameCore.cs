@@ -546,7 +546,7 @@ namespace HugeLauncher
             // 参数写入参数文件（@launch.args），避免命令行引号被 Windows 吃掉
             string argFile = Path.Combine(Paths.McDir, "launch.args");
             var sb = new StringBuilder();
-            foreach (var a in jvmArgs) { sb.AppendLine(a.IndexOf(' ') >= 0 ? "\"" + a + "\"" : a); }
+            foreach (var a in jvmArgs) { sb.AppendLine(a.IndexOf(' ') >= 0 || a.IndexOf('#') >= 0 ? "\"" + a + "\"" : a); } // # 在引号外是 Java 的注释
             File.WriteAllText(argFile, sb.ToString(), new UTF8Encoding(false));
 
             log("启动 " + id + " (玩家: " + username + ", 内存: " + cfg.MemoryMb + "M)");

@@ -138,6 +138,7 @@ namespace HugeLauncher.Ui
                 current = p;
             }
             if (pb != null) pb.OnEnter();
+            if (key == "home") versionBtn.Text = VersionText();   // 其他页面可能改了 cfg.VersionId
             SelectTab(key);
         }
 
@@ -244,8 +245,6 @@ namespace HugeLauncher.Ui
                 instanceName = selected;
                 id = Modrinth.GetInstanceLaunchId(selected);
             }
-            int mem; string pri;
-            if (VersionSettings.TryLoad(selected, out mem, out pri)) { cfg.MemoryMb = mem; cfg.Priority = pri; }
             launchBtn.SetEnabled(false);
             ShowToast("正在启动 " + selected + " ...");
             new Thread(() =>

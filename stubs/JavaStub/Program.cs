@@ -32,7 +32,10 @@ static class JavaStub
     {
         var a = new List<string>();
         foreach (string line in File.ReadAllLines(argFile, Encoding.UTF8))
-            if (line.Trim().Length > 0) a.Add(line.Trim().Trim('"'));
+        {
+            string t = StripComment(line).Trim();
+            if (t.Length > 0) a.Add(t.Trim('"'));
+        }
         string user = ValueOf(a, "--username"), version = ValueOf(a, "--version");
         Directory.CreateDirectory("logs");
         File.WriteAllText(Path.Combine("logs", "latest.log"),
@@ -41,6 +44,18 @@ static class JavaStub
             "[main/INFO]: Main class: " + (a.Count > 0 ? MainClassOf(a) : "") + "\n" +
             "[main/INFO]: Stopping!\n", new UTF8Encoding(false));
         return 0;
+    }
+
+    // 同 Java 读参数文件：引号外的 # 起注释到行尾，# 所在的参数一并丢掉
+    static string StripComment(string line)
+    {
+        bool quoted = false;
+        for (int i = 0; i < line.Length; i++)
+        {
+            if (line[i] == '"') quoted = !quoted;
+            else if (line[i] == '#' && !quoted) return line.Substring(0, line.LastIndexOfAny(new[] { ' ', '\t' }, i) + 1);
+        }
+        return line;
     }
 
     static string ValueOf(List<string> a, string key)

@@ -61,6 +61,21 @@ namespace HugeGoingLauncher.Tests
         }
 
         [Fact]
+        public void CopyWhoseIdEndsInHashLaunches()
+        {
+            Stubs.NewRoot();
+            var ve = GameCore.GetVersionList().Find(v => v.Id == "1.20.1");
+            GameCore.DownloadVanilla(ve, e => { });
+            string copy = GameCore.DownloadVanilla(ve, e => { });   // 安装页：已安装时装成副本
+            Assert.Equal("1.20.1#", copy);
+            var p = GameCore.Launch(copy, "Alex", Config.Load(), s => { });
+            Assert.True(p.WaitForExit(30000));
+            string log = File.ReadAllText(Path.Combine(Paths.InstanceDir(copy), "logs", "latest.log"));
+            Assert.Contains("Setting user: Alex", log);
+            Assert.Contains("Minecraft version: 1.20.1#", log);
+        }
+
+        [Fact]
         public void StartupMigratesOldLoaderIds()
         {
             Stubs.NewRoot();
