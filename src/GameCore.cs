@@ -335,7 +335,13 @@ namespace HugeLauncher
             if (lib.TryGetValue("downloads", out dlObj) && dlObj != null)
             {
                 var dl = Json.Obj(dlObj);
-                object artObj;
+                object artObj, natObj;
+                if (dl != null && !dl.ContainsKey("artifact") && lib.TryGetValue("natives", out natObj)) // 旧版本地库只有 classifiers：按 natives.windows 取对应 jar
+                {
+                    var cls = Json.Str(Json.Obj(natObj), "windows");
+                    if (cls == null) return null;
+                    dl = new Dictionary<string, object> { { "artifact", Json.Obj(dl["classifiers"])[cls.Replace("${arch}", "64")] } };
+                }
                 if (dl != null && dl.TryGetValue("artifact", out artObj) && artObj != null)
                 {
                     var art = Json.Obj(artObj);
@@ -532,6 +538,8 @@ namespace HugeLauncher
             jvmArgs.Add("-XX:G1HeapRegionSize=32M");
             jvmArgs.Add("-Dminecraft.launcher.brand=AlroRex");
             foreach (var a in rv.JvmArgs) jvmArgs.Add(Sub(a, mapping));
+            if (rv.JvmArgs.Count == 0) // 旧版没有 arguments.jvm：本地库路径与类路径由启动器给出
+            { jvmArgs.Add("-Djava.library.path=" + Paths.Fwd(natives)); jvmArgs.Add("-cp"); jvmArgs.Add(classpath); }
 
             jvmArgs.Add(rv.MainClass);
             if (rv.GameArgs.Count > 0)

@@ -366,6 +366,11 @@ namespace HugeLauncher
                 if (!GameCore.IsVersionReady(launchId))
                     launchId = "fabric-loader-" + fabricVer + "-" + mcVer;
             }
+            foreach (string loader in new[] { "forge", "neoforge", "quilt" })
+            {
+                string loaderVer = Json.Str(deps, loader == "quilt" ? "quilt-loader" : loader);
+                if (loaderVer != null) launchId = mcVer + "-" + loader + "-" + loaderVer;
+            }
             if (!GameCore.IsVersionReady(launchId))
                 throw new HglException("该整合包需要 " + launchId + "，请先在版本选择中安装对应版本与加载器");
 

@@ -148,12 +148,20 @@ public class WebStub
             Library(lm, "org.lwjgl:lwjgl:3.3.1:natives-macos", OsRule("osx"))
         };
 
+        // 旧版的本地库只有 downloads.classifiers，由 natives 按系统挑
+        var classifiers = new Dictionary<string, object>();
+        foreach (string os in new[] { "windows", "osx" })
+            classifiers["natives-" + os] = ((Dictionary<string, object>)Library(lm, "org.lwjgl.lwjgl:lwjgl-platform:2.9.4:natives-" + os, null)["downloads"])["artifact"];
+        var oldLibs = new List<object>(libs) { new Dictionary<string, object> { { "name", "org.lwjgl.lwjgl:lwjgl-platform:2.9.4" },
+            { "natives", new Dictionary<string, object> { { "windows", "natives-windows" }, { "osx", "natives-osx" } } },
+            { "downloads", new Dictionary<string, object> { { "classifiers", classifiers } } } } }.ToArray();
+
         var list = new List<object>();
         list.Add(Version("1.20.1", "release", 3465, true, assetIndex, libs));
         list.Add(Version("1.20.4", "release", 3700, true, assetIndex, libs));
         list.Add(Version("23w31a", "snapshot", 3575, true, assetIndex, libs));
-        list.Add(Version("1.12.2", "release", 1343, false, assetIndex, libs));
-        list.Add(Version("a1.0.4", "old_alpha", 0, false, assetIndex, libs));
+        list.Add(Version("1.12.2", "release", 1343, false, assetIndex, oldLibs));
+        list.Add(Version("a1.0.4", "old_alpha", 0, false, assetIndex, oldLibs));
         PutJson("https://piston-meta.mojang.com/mc/game/version_manifest_v2.json", new Dictionary<string, object>
         {
             { "latest", new Dictionary<string, object> { { "release", "1.20.4" }, { "snapshot", "23w31a" } } },
@@ -372,6 +380,11 @@ public class WebStub
         };
         AddVersion(pack, "1.0.0", "release", new[] { "1.20.1" }, new[] { "fabric" }, "2023-12-01T10:00:00Z", null,
             Zip("modrinth.index.json", ser.Serialize(index), "overrides/config/adventure.txt", "difficulty=hard"));
+        // Forge 整合包：同样的清单，依赖 forge
+        index["name"] = "Forge Adventure";
+        index["dependencies"] = new Dictionary<string, object> { { "minecraft", "1.20.1" }, { "forge", "47.2.0" } };
+        AddVersion(Project("forge-adventure", "Forge Adventure", "modpack", "A small forge modpack", 9000), "1.0.0", "release", new[] { "1.20.1" }, new[] { "forge" },
+            "2023-12-01T10:00:00Z", null, Zip("modrinth.index.json", ser.Serialize(index)));
     }
 
     Dictionary<string, object> Project(string slug, string title, string type, string desc, long downloads)

@@ -61,6 +61,19 @@ namespace HugeGoingLauncher.Tests
         }
 
         [Fact]
+        public void OldVersionDownloadsClassifierNativesAndLaunchesWithClasspath()
+        {
+            string root = Stubs.NewRoot(), log;
+            Assert.Equal(0, Stubs.RunCli(root, "--cli --download --launch --version 1.12.2 --user Alex", out log));
+            string mc = Path.Combine(root, ".minecraft");
+            Assert.True(File.Exists(Path.Combine(mc, "libraries", "org", "lwjgl", "lwjgl", "lwjgl-platform", "2.9.4", "lwjgl-platform-2.9.4-natives-windows.jar")));
+            string args = File.ReadAllText(Path.Combine(mc, "launch.args"));   // 旧版无 arguments.jvm
+            Assert.Contains("-Djava.library.path=" + Paths.Fwd(Path.Combine(mc, "natives")), args);
+            Assert.Contains("-cp\n", args.Replace("\r", ""));
+            Assert.Contains("1.12.2/1.12.2.jar", args);
+        }
+
+        [Fact]
         public void CopyWhoseIdEndsInHashLaunches()
         {
             Stubs.NewRoot();

@@ -49,6 +49,9 @@ namespace HugeGoingLauncher.Tests
             Assert.True(File.Exists(Path.Combine(dir, "mods", "chatlib-1.1.0.jar")));
             Assert.Equal("difficulty=hard", File.ReadAllText(Path.Combine(dir, "config", "adventure.txt")));
             Assert.Equal("1.20.1-fabric-0.15.0", Modrinth.GetInstanceLaunchId(name));
+
+            Loaders.InstallForge("1.20.1", "47.2.0", e => { });   // 依赖 forge 的整合包记住 Forge 版本
+            Assert.Equal("1.20.1-forge-47.2.0", Modrinth.GetInstanceLaunchId(Modrinth.InstallModpack("forge-adventure", null, e => { })));
         }
 
         [Fact]

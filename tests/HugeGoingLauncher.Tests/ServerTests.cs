@@ -32,6 +32,7 @@ namespace HugeGoingLauncher.Tests
             var inst = NewInstance("srv", "vanilla");
             ServerManager.CreateAndStart(inst);
             Assert.True(WaitFor(() => ServerManager.GetLogText("srv").Contains("Done ("), 30000), ServerManager.GetLogText("srv"));
+            Assert.Contains("Done (", ServerManager.GetLogTail("srv", 0));   // 0 行取默认 50 行，缓冲区不足 50 行时全给
 
             ServerPingResult r = null;
             ServerPing.PingAsync("127.0.0.1:" + inst.Port, x => r = x);

@@ -62,7 +62,7 @@ namespace HugeLauncher.Ui {
             lock (logBuffers) {
                 List<string> buf;
                 if (!logBuffers.TryGetValue(name, out buf) || buf.Count == 0) return "";
-                int n = lines <= 0 ? 50 : Math.Min(lines, buf.Count);
+                int n = Math.Min(lines <= 0 ? 50 : lines, buf.Count);
                 return string.Join("\n", buf.GetRange(buf.Count - n, n).ToArray());
             }
         }
