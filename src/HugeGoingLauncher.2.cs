@@ -431,7 +431,7 @@ namespace HugeLauncher.Ui {
     }
 
     private static BitmapSource MakeAtlas(BitmapSource skin, bool hatLayer) {
-      int sw = skin.PixelWidth, sh = skin.PixelHeight;
+      int sw = skin.PixelWidth, sh = Math.Max(skin.PixelHeight, sw); // 旧形式（64×32）は下に空行を足して正方形に（Face の UV は 512×512 前提）
       var conv = new FormatConvertedBitmap(skin, PixelFormats.Bgra32, null, 0);
       var pix = new byte[sw * sh * 4];
       conv.CopyPixels(pix, sw * 4, 0);

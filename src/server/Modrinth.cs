@@ -200,6 +200,18 @@ namespace HugeLauncher
             return first;
         }
 
+        /// <summary>按 sha1 查 Modrinth 上同一文件的下载地址（导出整合包用）；查不到返回 null。</summary>
+        public static string FileUrlBySha1(string sha1)
+        {
+            try
+            {
+                foreach (object f in Json.Arr(Json.Parse(Net.GetString(ApiBase + "/version_file/" + sha1 + "?algorithm=sha1"))["files"]))
+                    if (Json.Str(Json.Obj(Json.Obj(f)["hashes"]), "sha1") == sha1) return Json.Str(Json.Obj(f), "url");
+            }
+            catch { }
+            return null;
+        }
+
         /// <summary>从版本 ID（如 1.20.1-forge-47.2.0）判断加载器。</summary>
         public static string DetectLoader(string versionId)
         {

@@ -129,7 +129,7 @@ namespace HugeLauncher.Ui {
                 g.RemoveAll(delegate(AniData x) { return x.Done; });
                 if (g.Count == 0) finishedGroups.Add(kv.Key);
             }
-            foreach (string k in finishedGroups) groups.Remove(k);
+            foreach (string k in finishedGroups) { List<AniData> left; if (groups.TryGetValue(k, out left) && left.Count == 0) groups.Remove(k); } // 代码步里同名重新 Start 的新组不删
             if (groups.Count == 0) Unhook();
         }
 

@@ -131,11 +131,13 @@ namespace HugeLauncher.Ui
                 {
                     if (t.Finished) continue;
                     n++;
-                    p += t.Progress;
-                    m += t.TotalMbps;
                     lock (t)
+                    {
+                        p += t.Progress;
+                        m += t.TotalMbps;
                         foreach (var s in t.Steps)
                             if (s.State == 1 && s.Total > 0) rem += (int)(s.Total - s.Cur);
+                    }
                 }
             }
             progress = n > 0 ? p / n : 1;

@@ -60,7 +60,10 @@ namespace HugeLauncher.Ui
                 Accent.BeginAnimation(SolidColorBrush.ColorProperty, a);
             }
             else
+            {
+                Accent.BeginAnimation(SolidColorBrush.ColorProperty, null); // 先放掉上次动画保持的值
                 Accent.Color = CurrentColor;
+            }
             var h = ColorChanged;
             if (h != null) h(null, EventArgs.Empty);
         }

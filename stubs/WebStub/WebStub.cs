@@ -528,11 +528,11 @@ public class WebStub
                 if (p == null) status = 404;
                 else reply = versions.Where(v => (string)v["project_id"] == (string)p["id"]).ToList();
             }
-            else if (path == mr + "version_file" && ctx.Request.HttpMethod == "POST")
+            else if (path == mr + "version_file" && ctx.Request.HttpMethod == "POST" || path.StartsWith(mr + "version_file/"))
             {
-                string body;
+                string body, hash = path.Substring((mr + "version_file").Length).TrimStart('/');   // GET version_file/{sha1}
                 using (var r = new StreamReader(ctx.Request.InputStream, Encoding.UTF8)) body = r.ReadToEnd();
-                string hash = (string)((Dictionary<string, object>)ser.DeserializeObject(body))["hash"];
+                if (hash.Length == 0) hash = (string)((Dictionary<string, object>)ser.DeserializeObject(body))["hash"];
                 reply = versions.FirstOrDefault(v => ((object[])v["files"]).Cast<Dictionary<string, object>>()
                     .Any(f => (string)((Dictionary<string, object>)f["hashes"])["sha1"] == hash));
                 if (reply == null) status = 404;

@@ -118,24 +118,33 @@ namespace HugeLauncher.Ui.Pages
             json.Append("  \"name\": \"").Append(JsonEscape(name)).Append("\",\r\n");
             if (summary.Length > 0)
                 json.Append("  \"summary\": \"").Append(JsonEscape(summary)).Append("\",\r\n");
+            List<LocalMod> bundled = new List<LocalMod>(); // Modrinth 上查不到的 mod 打进 overrides
             json.Append("  \"files\": [");
+            int listed = 0;
             for (int i = 0; i < mods.Count; i++)
             {
                 LocalMod m = mods[i];
                 string sha1 = Sha1Of(m.FilePath);
+                string url = Modrinth.FileUrlBySha1(sha1);
+                if (url == null) { bundled.Add(m); continue; }
                 long fsize = new FileInfo(m.FilePath).Length;
-                json.Append(i == 0 ? "\r\n" : ",\r\n");
+                json.Append(listed++ == 0 ? "\r\n" : ",\r\n");
                 json.Append("    {\r\n");
                 json.Append("      \"path\": \"mods/").Append(JsonEscape(m.FileName)).Append("\",\r\n");
                 json.Append("      \"hashes\": {\r\n");
                 json.Append("        \"sha1\": \"").Append(sha1).Append("\"\r\n");
                 json.Append("      },\r\n");
+                json.Append("      \"downloads\": [\"").Append(JsonEscape(url)).Append("\"],\r\n");
                 json.Append("      \"fileSize\": ").Append(fsize).Append("\r\n");
                 json.Append("    }");
             }
-            json.Append(mods.Count > 0 ? "\r\n  ],\r\n" : "],\r\n");
+            json.Append(listed > 0 ? "\r\n  ],\r\n" : "],\r\n");
             json.Append("  \"dependencies\": {\r\n");
-            json.Append("    \"minecraft\": \"").Append(JsonEscape(mcVersion)).Append("\"\r\n");
+            string loader = Modrinth.DetectLoader(versionId), baseId = versionId.TrimEnd('#');
+            int at = baseId.IndexOf("-" + loader + "-"); // 加载器版本取自版本 ID（如 1.20.1-fabric-0.15.0）
+            json.Append("    \"minecraft\": \"").Append(JsonEscape(mcVersion)).Append(at > 0 ? "\",\r\n" : "\"\r\n");
+            if (at > 0)
+                json.Append("    \"").Append(loader == "fabric" ? "fabric-loader" : loader).Append("\": \"").Append(JsonEscape(baseId.Substring(at + loader.Length + 2))).Append("\"\r\n");
             json.Append("  }\r\n");
             json.Append("}\r\n");
 
@@ -146,7 +155,7 @@ namespace HugeLauncher.Ui.Pages
                 ZipArchiveEntry entry = zip.CreateEntry("modrinth.index.json");
                 using (StreamWriter w = new StreamWriter(entry.Open(), new UTF8Encoding(false)))
                 { w.Write(json.ToString()); }
-                foreach (LocalMod m in mods)
+                foreach (LocalMod m in bundled)
                     zip.CreateEntryFromFile(m.FilePath, "overrides/mods/" + m.FileName);
             }
         }
