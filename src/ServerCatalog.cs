@@ -29,7 +29,7 @@ namespace HugeLauncher
 
         public static readonly string[] Categories =
         {
-            "国内低延迟", "综合小游戏", "生存SMP", "RPG魔改", "无政府硬核"
+            CatCn, CatMini, CatSmp, CatRpg, CatHard
         };
 
         public static readonly ServerEntry[] All = {

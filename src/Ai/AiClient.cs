@@ -2,16 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
 using System.Web.Script.Serialization;
-using System.Windows;
-using MessageBox = System.Windows.MessageBox;
-using System.Windows.Controls;
-using HttpListener = System.Net.HttpListener;
-using TextBox = System.Windows.Controls.TextBox;
-using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 
 namespace HugeLauncher.Ai
 {

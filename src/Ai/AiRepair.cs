@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Runtime.InteropServices;
@@ -8,13 +7,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using System.Web.Script.Serialization;
-using System.Windows;
-using MessageBox = System.Windows.MessageBox;
-using System.Windows.Controls;
-using HttpListener = System.Net.HttpListener;
-using TextBox = System.Windows.Controls.TextBox;
-using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 
 namespace HugeLauncher.Ai
 {
@@ -167,7 +159,7 @@ namespace HugeLauncher.Ai
             return sb.ToString();
         }
 
-        // ---------- 工具 1：内存不足 ----------
+        // ---------- 工具：内存不足 ----------
 
         [StructLayout(LayoutKind.Sequential)]
         class MemStatus
@@ -215,7 +207,7 @@ namespace HugeLauncher.Ai
             return "已把游戏内存从 " + cur + " MB 调到 " + newMb + " MB，重新启动游戏试试吧。";
         }
 
-        // ---------- 工具 4：前置缺失 ----------
+        // ---------- 工具：前置缺失 ----------
 
         /// <summary>从崩溃摘要里抽出「缺了/出问题的前置模组 id」。</summary>
         static List<string> ExtractRequiredModIds(string corpus)
@@ -299,10 +291,10 @@ namespace HugeLauncher.Ai
                 if (ok.Count + fail.Count >= 2) break;   // 保守：最多加两个，不要瞎加一堆
                 try
                 {
-                    string iid = LookupProjectByName(id, gameVer);
-                    if (null == iid) { fail.Add(id + "（Modrinth 上没找到）"); continue; }
+                    string projectId = LookupProjectByName(id, gameVer);
+                    if (null == projectId) { fail.Add(id + "（Modrinth 上没找到）"); continue; }
                     // 用同一条安装路径装前置
-                    string installedTitle = Modrinth.InstallResource("mod", iid, gameVer, loader, instName,
+                    string installedTitle = Modrinth.InstallResource("mod", projectId, gameVer, loader, instName,
                         s => HglLog.Write("[H史] " + s));
                     ok.Add(id + " → " + installedTitle);
                 }
@@ -314,7 +306,7 @@ namespace HugeLauncher.Ai
             return "前置没能自动装上：" + string.Join("、", fail.ToArray()) + "。可以让我用 search_resources 再找找。";
         }
 
-        // ---------- 工具 3：模组冲突 ----------
+        // ---------- 工具：模组冲突 ----------
 
         public static string FixModConflict()
         {

@@ -105,10 +105,10 @@ namespace HugeLauncher.Ui
                 if (GlassFixed && GlassSource != null)
                 {
                     Grid trueFace;
-                    Border fBg = Glass.LensRings(GlassSource, cr.TopLeft, 5, out trueFace);
-                    if (fBg != null)
+                    Border lensRings = Glass.LensRings(GlassSource, cr.TopLeft, 5, out trueFace);
+                    if (lensRings != null)
                     {
-                        face = fBg; grid = trueFace;
+                        face = lensRings; grid = trueFace;
                         if (trueFace.Tag is double) glassFaceR = (double)trueFace.Tag;    // 镜头内圆角
                     }
                 }

@@ -58,7 +58,7 @@ namespace HugeLauncher.Ui
             {
                 var backer = new SquircleBorder();
                 backer.CornerRadius = new CornerRadius(radius);
-                backer.Background = (Brush)Palette.B(Palette.BgTop);
+                backer.Background = Palette.B(Palette.BgTop);
                 grid.Children.Add(backer);
             }
 

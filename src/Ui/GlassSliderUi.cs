@@ -146,7 +146,7 @@ namespace HugeLauncher.Ui
             fill.Height = TrackH;
             fill.CornerRadius = new CornerRadius(TrackH / 2);
             fill.HorizontalAlignment = HorizontalAlignment.Left;
-            fillBrush = (SolidColorBrush)Palette.B(ThemeManager.CurrentColor);
+            fillBrush = Palette.B(ThemeManager.CurrentColor);
             EventHandler recolor = (s, e) =>
             {
                 Color c = ThemeManager.CurrentColor;
@@ -166,7 +166,7 @@ namespace HugeLauncher.Ui
             thumb.RenderTransform = tg;
             thumb.RenderTransformOrigin = new Point(.5, .5);
             thumb.Cursor = Cursors.Hand;
-            thumbBrush = (SolidColorBrush)Palette.B(Colors.White);
+            thumbBrush = Palette.B(Colors.White);
             thumb.Background = thumbBrush;
             thumb.MouseLeftButtonDown += (s, e) => SetThumbGlass(true);
             BuildFace();
@@ -204,15 +204,15 @@ namespace HugeLauncher.Ui
                 Color c = ThemeManager.CurrentColor;
                 fillBrush.Color = Color.FromArgb(215, c.R, c.G, c.B);
                 thumbBrush.Color = Colors.White;
-                Grid glared;
-                thumbRings = Glass.LensRings(canvas, 100, TrackH, out glared);
+                Grid faceHost;
+                thumbRings = Glass.LensRings(canvas, 100, TrackH, out faceHost);
                 if (thumbRings != null)
                 {
                     SquircleBorder backing = new SquircleBorder();
                     backing.CornerRadius = new CornerRadius(100);
                     backing.Background = thumbBrush;
                     backing.IsHitTestVisible = false;
-                    glared.Children.Add(backing);
+                    faceHost.Children.Add(backing);
                     thumb.Child = thumbRings;
                 }
                 else thumb.Child = null;

@@ -1,5 +1,3 @@
-using System.Windows.Forms;
-
 namespace HugeLauncher.Ui
 {
     internal enum SteveMode { Idle, Acting }

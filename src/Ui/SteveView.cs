@@ -331,10 +331,10 @@ namespace HugeLauncher.Ui {
       for (int i = 0; i < 4; i++) m.Normals.Add(n);
       // 1ピクセルぶん内側をサンプリングし、隣接面の色のにじみを防ぐ
       double pw = 512, ph = 512; // 最終テクスチャ解像度（Upscale8: 64×8 = 512）
-      double su0 = (u * 8 + 1) / pw;
-      double su1 = ((u + w) * 8 - 1) / pw;
-      double sv0 = (v * 8 + 1) / ph;
-      double sv1 = ((v + h) * 8 - 1) / ph;
+      double su0 = (u * SkinScale + 1) / pw;
+      double su1 = ((u + w) * SkinScale - 1) / pw;
+      double sv0 = (v * SkinScale + 1) / ph;
+      double sv1 = ((v + h) * SkinScale - 1) / ph;
       m.TextureCoordinates.Add(new Point(su0, sv0));
       m.TextureCoordinates.Add(new Point(su1, sv0));
       m.TextureCoordinates.Add(new Point(su1, sv1));

@@ -44,9 +44,9 @@ namespace HugeLauncher.Ui
                 case "蓝": return Color.FromRgb(79, 143, 223);
                 case "紫": return Color.FromRgb(155, 107, 211);
                 case "橙": return Color.FromRgb(224, 138, 60);
-                case "红": return Color.FromRgb(217, 83, 79);
+                case "红": return Palette.Red;
                 case "白": return Color.FromRgb(232, 232, 232);
-                default:   return Color.FromRgb(85, 196, 90);
+                default:   return Palette.Green;
             }
         }
 

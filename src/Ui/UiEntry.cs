@@ -94,18 +94,18 @@ namespace HugeLauncher.Ui
             hint.VerticalAlignment = VerticalAlignment.Center;
             topBar.Children.Add(hint);
 
-            var closeKb = new FlatButton("✕");
-            closeKb.SetColors(Color.FromArgb(0, 0, 0, 0), Palette.Red, Palette.Text, Palette.Text);
-            closeKb.SetCornerRadius(new CornerRadius(0, 12, 0, 0));
-            closeKb.SetPadding(new Thickness(0));
-            closeKb.Width = 40; closeKb.Height = 40;
-            closeKb.HorizontalAlignment = HorizontalAlignment.Right;
-            closeKb.Click += delegate
+            var closeBtn = new FlatButton("✕");
+            closeBtn.SetColors(Color.FromArgb(0, 0, 0, 0), Palette.Red, Palette.Text, Palette.Text);
+            closeBtn.SetCornerRadius(new CornerRadius(0, 12, 0, 0));
+            closeBtn.SetPadding(new Thickness(0));
+            closeBtn.Width = 40; closeBtn.Height = 40;
+            closeBtn.HorizontalAlignment = HorizontalAlignment.Right;
+            closeBtn.Click += delegate
             {
                 DialogResult = false;
                 Close();
             };
-            topBar.Children.Add(closeKb);
+            topBar.Children.Add(closeBtn);
             g.Children.Add(topBar);
 
             var addBar = new Grid();

@@ -257,13 +257,12 @@ namespace HugeLauncher.Ui.Pages
             loading = true;
             string q = (searchBox.Text ?? "").Trim();
             string v = SelectedGameVersion();
-            string pt = ProjectType;
             ShowStatus("加载中...", false);
             ThreadPool.QueueUserWorkItem(delegate
             {
                 List<Modrinth.SearchHit> res = null;
                 Exception err = null;
-                try { res = Modrinth.Search(pt, q, v); }
+                try { res = Modrinth.Search(ProjectType, q, v); }
                 catch (Exception ex) { err = ex; }
                 Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(delegate
                 {

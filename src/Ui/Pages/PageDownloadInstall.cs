@@ -19,7 +19,7 @@ namespace HugeLauncher.Ui.Pages
         public FrameworkElement FindVersionItem(string version)
         {
             Border b;
-            if ((object)version == null || !_rowByVersion.TryGetValue(version, out b)) return null;
+            if (version == null || !_rowByVersion.TryGetValue(version, out b)) return null;
             try { b.BringIntoView(); }
             catch { }
             return b;
@@ -152,16 +152,16 @@ namespace HugeLauncher.Ui.Pages
 
                 if (kind == LoaderKind.Fabric)
                 {
-                    StackPanel feOpts = new StackPanel();
-                    feOpts.Orientation = Orientation.Horizontal;
-                    feOpts.Margin = new Thickness(0, 8, 0, 0);
+                    StackPanel apiOpts = new StackPanel();
+                    apiOpts.Orientation = Orientation.Horizontal;
+                    apiOpts.Margin = new Thickness(0, 8, 0, 0);
                     owner._chkFabricApi = new MiniCheckBox();
                     owner._chkFabricApi.VerticalAlignment = VerticalAlignment.Center;
-                    feOpts.Children.Add(owner._chkFabricApi);
-                    TextBlock feOpt = MakeText("同时安装 Fabric API（大多数 Mod 需要）", 12, Palette.Text, false);
-                    feOpt.Margin = new Thickness(8, 0, 0, 0);
-                    feOpts.Children.Add(feOpt);
-                    content.Children.Add(feOpts);
+                    apiOpts.Children.Add(owner._chkFabricApi);
+                    TextBlock apiOpt = MakeText("同时安装 Fabric API（大多数 Mod 需要）", 12, Palette.Text, false);
+                    apiOpt.Margin = new Thickness(8, 0, 0, 0);
+                    apiOpts.Children.Add(apiOpt);
+                    content.Children.Add(apiOpts);
                 }
 
                 _content = new Border();
@@ -573,29 +573,29 @@ namespace HugeLauncher.Ui.Pages
             Border hero = MakeCard(out content);
             hero.Margin = new Thickness(16, 16, 16, 5);
 
-            Grid hg = new Grid();
-            hg.ColumnDefinitions.Add(UiHelpers.AutoCol());
-            hg.ColumnDefinitions.Add(UiHelpers.AutoCol());
-            hg.ColumnDefinitions.Add(UiHelpers.StarCol());
+            Grid heroGrid = new Grid();
+            heroGrid.ColumnDefinitions.Add(UiHelpers.AutoCol());
+            heroGrid.ColumnDefinitions.Add(UiHelpers.AutoCol());
+            heroGrid.ColumnDefinitions.Add(UiHelpers.StarCol());
 
             FlatButton back = new FlatButton("← 返回");
             back.SetPadding(new Thickness(12, 6, 12, 6));
             back.VerticalAlignment = VerticalAlignment.Center;
             back.Click += delegate { ShowListView(); };
-            hg.Children.Add(back);
+            heroGrid.Children.Add(back);
 
             Image icon = BlockIcon(IconForType(ve.Type), 32);
             icon.Margin = new Thickness(16, 0, 12, 0); icon.VerticalAlignment = VerticalAlignment.Center;
-            Grid.SetColumn(icon, 1); hg.Children.Add(icon);
+            Grid.SetColumn(icon, 1); heroGrid.Children.Add(icon);
 
             StackPanel infoSP = new StackPanel();
             infoSP.VerticalAlignment = VerticalAlignment.Center;
             infoSP.Children.Add(MakeText(ve.Id, 15, Palette.Text, true));
             infoSP.Children.Add(MakeText(LabelForType(ve.Type) + " · 勾选需要的加载器，都不勾选则为纯原版", 11, Palette.Dim, false));
             Grid.SetColumn(infoSP, 2);
-            hg.Children.Add(infoSP);
+            heroGrid.Children.Add(infoSP);
 
-            content.Children.Add(hg);
+            content.Children.Add(heroGrid);
             _confirmPanel.Children.Add(hero);
 
             if (_installed != null && _installed.Contains(ve.Id))
@@ -627,14 +627,14 @@ namespace HugeLauncher.Ui.Pages
             install.SetBold(true);
             install.SetPadding(new Thickness(20, 13, 20, 13));
             install.SetCornerRadius(new CornerRadius(26));
-            Border ibHost = new Border();
-            ibHost.Margin = new Thickness(16, 12, 16, 40);
-            ibHost.HorizontalAlignment = HorizontalAlignment.Center;
-            ibHost.Child = install;
+            Border installHost = new Border();
+            installHost.Margin = new Thickness(16, 12, 16, 40);
+            installHost.HorizontalAlignment = HorizontalAlignment.Center;
+            installHost.Child = install;
             install.Click += delegate { StartInstall(); };
             _btnInstall = install;
             Ai.UiMap.Register("install:confirm", () => _btnInstall);
-            _confirmPanel.Children.Add(ibHost);
+            _confirmPanel.Children.Add(installHost);
 
             _listView.Visibility = Visibility.Collapsed;
             _confirmView.Opacity = 0;

@@ -75,10 +75,10 @@ namespace HugeLauncher.Ui.Pages
             };
             catPillTf = new TranslateTransform(0, 0);
             catPillSc = new ScaleTransform(1, 1);
-            var capTg = new TransformGroup();
-            capTg.Children.Add(catPillSc);
-            capTg.Children.Add(catPillTf);
-            catPill.RenderTransform = capTg;
+            var catPillTg = new TransformGroup();
+            catPillTg.Children.Add(catPillSc);
+            catPillTg.Children.Add(catPillTf);
+            catPill.RenderTransform = catPillTg;
             catPill.RenderTransformOrigin = new Point(0.5, 0.5);
             catPill.Visibility = Glass.On ? Visibility.Visible : Visibility.Collapsed; // 经典模式胶囊隐藏
             BuildCatPillFace();

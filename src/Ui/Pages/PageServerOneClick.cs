@@ -596,10 +596,10 @@ namespace HugeLauncher.Ui.Pages
         void OnIdentityChanged()
         {
             if (syncing || curCfg == null) return;
-            string dn = nameBox.Text.Trim();
+            string displayName = nameBox.Text.Trim();
             string motd = motdBox.Text.Trim();
-            if (dn == curCfg.DisplayName && motd == curCfg.Motd) return;
-            curCfg.DisplayName = dn;
+            if (displayName == curCfg.DisplayName && motd == curCfg.Motd) return;
+            curCfg.DisplayName = displayName;
             curCfg.Motd = motd;
             ServerCore.Save(curCfg);
             syncing = true;
