@@ -140,9 +140,9 @@ namespace HugeLauncher
             string[] dirs;
             try { dirs = Directory.GetDirectories(Paths.VersionsDir); }
             catch { return result; }
-            foreach (var dir0 in dirs)
+            foreach (var verDir in dirs)
             {
-                string id = Path.GetFileName(dir0);
+                string id = Path.GetFileName(verDir);
                 string baseId = id.TrimEnd('#');
                 string sfx = id.Substring(baseId.Length);
                 string loader = null, baseBefore = null, after = null;
@@ -156,7 +156,7 @@ namespace HugeLauncher
                 else if (baseId.StartsWith("neoforge-")) { loader = "neoforge"; baseBefore = baseId.Substring("neoforge-".Length); }
                 else if (baseId.StartsWith("forge-")) { loader = "forge"; baseBefore = baseId.Substring("forge-".Length); }
                 else continue;
-                try { string f = Path.Combine(dir0, id + ".json"); if (File.Exists(f)) { string inherits = Json.Str(Json.Parse(File.ReadAllText(f, Encoding.UTF8)), "inheritsFrom"); if (!string.IsNullOrEmpty(inherits)) after = inherits; } }
+                try { string f = Path.Combine(verDir, id + ".json"); if (File.Exists(f)) { string inherits = Json.Str(Json.Parse(File.ReadAllText(f, Encoding.UTF8)), "inheritsFrom"); if (!string.IsNullOrEmpty(inherits)) after = inherits; } }
                 catch { }
                 if (string.IsNullOrEmpty(after) || string.IsNullOrEmpty(baseBefore)) continue;
                 if (loader == "forge" && baseBefore.StartsWith(after + "-")) baseBefore = baseBefore.Substring(after.Length + 1);
@@ -167,7 +167,7 @@ namespace HugeLauncher
                 {
                     string bakDir = Path.Combine(Paths.LauncherDir, "cache", "migration-backup");
                     Directory.CreateDirectory(bakDir);
-                    string bakSrc = Path.Combine(dir0, id + ".json");
+                    string bakSrc = Path.Combine(verDir, id + ".json");
                     if (File.Exists(bakSrc)) File.Copy(bakSrc, Path.Combine(bakDir, id + ".json"), true);
                 }
                 catch { }

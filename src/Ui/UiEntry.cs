@@ -128,9 +128,9 @@ namespace HugeLauncher.Ui
             g.Children.Add(addBar);
 
             // 主区
-            var stack = new Grid();
-            stack.Margin = new Thickness(14, 0, 14, 12);
-            Grid.SetRow(stack, 2);
+            var mainArea = new Grid();
+            mainArea.Margin = new Thickness(14, 0, 14, 12);
+            Grid.SetRow(mainArea, 2);
 
             list = new DarkListBox();
             listPage = list;
@@ -160,9 +160,9 @@ namespace HugeLauncher.Ui
             loadingPanel.Children.Add(spin);
             loadingPanel.Children.Add(loadingText);
 
-            stack.Children.Add(listPage);
-            stack.Children.Add(loadingPanel);
-            g.Children.Add(stack);
+            mainArea.Children.Add(listPage);
+            mainArea.Children.Add(loadingPanel);
+            g.Children.Add(mainArea);
 
             outer.Child = g;
             Content = outer;
