@@ -105,7 +105,7 @@ namespace HugeLauncher.Ui
                 if (GlassFixed && GlassSource != null)
                 {
                     Grid trueFace;
-                    Border lensRings = Glass.LensRings(GlassSource, cr.TopLeft, 5, out trueFace);
+                    Border lensRings = Glass.LensRings(GlassSource, cr.TopLeft, Glass.RimMax, out trueFace);
                     if (lensRings != null)
                     {
                         face = lensRings; grid = trueFace;

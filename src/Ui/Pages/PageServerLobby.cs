@@ -167,7 +167,7 @@ namespace HugeLauncher.Ui.Pages
         {
             if (!Glass.On || catPill == null || catRow == null) return;
             Grid ring;
-            Border face = Glass.LensRings(catRow, 100.0, 5.0, out ring, true);
+            Border face = Glass.LensRings(catRow, 100.0, Glass.RimMax, out ring, true);
             if (face == null)
             {
                 catPill.Background = Glass.SimulatedFace(0.08);
