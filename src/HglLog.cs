@@ -41,7 +41,7 @@ namespace HugeLauncher
                         File.Move(cur, Path.Combine(LogDir, "hgl.1.log"));
                     curFile = cur;
                 }
-                catch { }
+                catch { curFile = Path.Combine(LogDir, "hgl.log"); }   // 轮转失败也接着写当前日志
             }
         }
 

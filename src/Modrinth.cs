@@ -47,11 +47,13 @@ namespace HugeLauncher
         }
 
         /// <summary>按项目类型与游戏版本搜索。</summary>
-        public static List<SearchHit> Search(string projectType, string query, string gameVersion)
+        public static List<SearchHit> Search(string projectType, string query, string gameVersion, string loader = null)
         {
             string facets = "[[\"project_type:" + projectType + "\"]";
             if (!string.IsNullOrEmpty(gameVersion))
                 facets += ",[\"versions:" + gameVersion + "\"]";
+            if (!string.IsNullOrEmpty(loader) && loader != "vanilla")
+                facets += ",[\"categories:" + loader + "\"]";
             facets += "]";
             string url = ApiBase + "/search?limit=30&query=" + Uri.EscapeDataString(query ?? "") +
                          "&facets=" + Uri.EscapeDataString(facets);
@@ -245,7 +247,7 @@ namespace HugeLauncher
 
         /// <summary>按版本匹配后下载主文件（mod 自动装必装前置）。</summary>
         public static string InstallResource(string projectType, string projectId,
-            string gameVersion, string loader, string instanceName, Action<string> log)
+            string gameVersion, string loader, string instanceName, Action<string> log, int depth = 0)
         {
             bool adjacent;
             var v = MatchVersion(projectId, gameVersion, loader, out adjacent);
@@ -259,7 +261,7 @@ namespace HugeLauncher
             log("下载 " + mf.Filename + " ...");
             if (Net.DownloadFile(new DownloadTask(mf.Url, target, mf.Sha1, mf.Size), null) < 0)
                 throw new Exception("下载失败: " + mf.Filename);
-            if (projectType == "mod") InstallDependencies(v, gameVersion, loader, instanceName, log, 0);
+            if (projectType == "mod") InstallDependencies(v, gameVersion, loader, instanceName, log, depth);
             return Json.Str(v, "name");
         }
 
@@ -279,7 +281,7 @@ namespace HugeLauncher
                 try
                 {
                     log("安装依赖: " + pid);
-                    InstallResource("mod", pid, gameVersion, loader, instanceName, log);
+                    InstallResource("mod", pid, gameVersion, loader, instanceName, log, depth + 1);
                 }
                 catch (Exception ex)
                 {
@@ -310,7 +312,7 @@ namespace HugeLauncher
             if (projectType == "mod" && v.RequiredDeps.Count > 0)
                 foreach (string pid in v.RequiredDeps)
                 {
-                    try { log("安装依赖: " + pid); InstallResource("mod", pid, gameVersion, loader, instanceName, log); }
+                    try { log("安装依赖: " + pid); InstallResource("mod", pid, gameVersion, loader, instanceName, log, 1); }
                     catch (Exception ex) { log("依赖安装失败（跳过）: " + ex.Message); }
                 }
             return v.Name ?? v.VersionNumber ?? mf.Filename;

@@ -207,6 +207,7 @@ namespace HugeLauncher.Ai
                     var cat = ArgStr(args, "category") ?? "mod";
                     var query = ArgStr(args, "query") ?? "";
                     var gv = ArgStr(args, "gameVersion");
+                    var loader = ArgStr(args, "loader");
                     var key = PageKeyFor(cat);
                     // 搜索结果摘要，由 Run 步骤写入、SayFunc 步骤播报
                     string summary = null;
@@ -221,7 +222,7 @@ namespace HugeLauncher.Ai
                         {
                             var p = ResPage(key);
                             if (p != null) OnUi(() => p.AiSearch(query));
-                            var hits = Modrinth.Search(cat, query, gv);
+                            var hits = Modrinth.Search(cat, query, gv, loader);
                             if (hits.Count == 0)
                             {
                                 summary = "没搜到相关的" + TypeNameFor(cat) + "，换个关键词试试？";

@@ -177,7 +177,8 @@ namespace HugeLauncher.Ui {
             };
             p.OutputDataReceived += (s, e) => { if (e.Data != null) AppendLog(name, e.Data); };
             p.ErrorDataReceived += (s, e) => { if (e.Data != null) AppendLog(name, e.Data); };
-            p.Start();
+            try { p.Start(); }
+            catch { lock (running) running.Remove(name); throw; }   // 没起来：不留在运行表里
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
         }

@@ -368,6 +368,11 @@ public class WebStub
         AddVersion(faithful, "1.20-r1", "release", new[] { "1.20.1", "1.12.2" }, new[] { "minecraft" }, "2023-07-01T10:00:00Z", null, null);
         AddVersion(skylight, "3.2", "release", new[] { "1.20.1" }, new[] { "iris", "optifine" }, "2023-09-01T10:00:00Z", null, null);
         AddVersion(terralith, "2.4.5", "release", new[] { "1.20.1" }, new[] { "datapack" }, "2023-09-15T10:00:00Z", null, null);
+        // 互为必装前置的两个模组
+        var twinCore = Project("twincore", "Twin Core", "mod", "Needs Twin Addon", 3000);
+        var twinAddon = Project("twinaddon", "Twin Addon", "mod", "Needs Twin Core", 2000);
+        AddVersion(twinCore, "1.0.0", "release", new[] { "1.20.1" }, new[] { "fabric" }, "2023-10-01T10:00:00Z", (string)twinAddon["id"], null);
+        AddVersion(twinAddon, "1.0.0", "release", new[] { "1.20.1" }, new[] { "fabric" }, "2023-10-01T10:00:00Z", (string)twinCore["id"], null);
 
         // 整合包：files 指向 ChatLib 1.1.0，overrides/ 里带一个配置文件
         var f = (Dictionary<string, object>)((object[])chatlibNew["files"])[0];
@@ -445,6 +450,7 @@ public class WebStub
                     string k = fc.Substring(0, fc.IndexOf(':')), val = fc.Substring(fc.IndexOf(':') + 1);
                     if (k == "project_type") return (string)p["project_type"] == val;
                     if (k == "versions") return ((List<object>)p["game_versions"]).Contains(val);
+                    if (k == "categories") return versions.Any(v => (string)v["project_id"] == (string)p["id"] && ((string[])v["loaders"]).Contains(val));
                     return false;
                 });
             if (!ok) continue;

@@ -15,6 +15,7 @@ namespace HugeGoingLauncher.Tests
             var hits = Modrinth.Search("mod", "chat", "1.20.1");
             Assert.Equal(new[] { "betterchat", "chatlib" }, hits.ConvertAll(h => h.Slug).ToArray());
             Assert.Empty(Modrinth.Search("mod", "chat", "1.12.2"));
+            Assert.Equal(new[] { "betterchat" }, Modrinth.Search("mod", "chat", "1.20.1", "forge").ConvertAll(h => h.Slug).ToArray());   // AI 搜索的加载器筛选
             Assert.Equal("faithful", Modrinth.Search("resourcepack", "", "1.12.2")[0].Slug);
         }
 
@@ -26,6 +27,8 @@ namespace HugeGoingLauncher.Tests
             string mods = Path.Combine(Paths.InstanceDir("inst"), "mods");
             Assert.True(File.Exists(Path.Combine(mods, "betterchat-2.0.0.jar")));
             Assert.True(File.Exists(Path.Combine(mods, "chatlib-1.1.0.jar")));
+            Modrinth.InstallResource("mod", "twincore", "1.20.1", "fabric", "inst", s => { });   // 互为前置：深度上限止住递归
+            Assert.True(File.Exists(Path.Combine(mods, "twinaddon-1.0.0.jar")));
         }
 
         [Fact]

@@ -50,6 +50,14 @@ namespace HugeGoingLauncher.Tests
             Assert.True(WaitFor(() => !ServerManager.IsRunning("srv"), 15000));
             int code; bool user;
             Assert.True(WaitFor(() => ServerManager.TakeLastExit("srv", out code, out user) && user && code == 0, 5000));
+
+            // java 起不来：启动失败后不留在运行表里，关闭也就无事可做
+            File.Delete(Paths.JavaExe);
+            ServerManager.ClearLog("srv");
+            ServerManager.StartExisting(inst);
+            Assert.True(WaitFor(() => ServerManager.GetLogText("srv").Contains("启动失败"), 30000), ServerManager.GetLogText("srv"));
+            ServerManager.Stop("srv");
+            Assert.DoesNotContain("正在关闭服务器", ServerManager.GetLogText("srv"));
         }
 
         [Fact]
