@@ -74,7 +74,6 @@ namespace HugeLauncher.Ui {
                 running = true; watch.Restart(); lastTick = 0;
                 CompositionTarget.Rendering += OnRendering;
             }
-            lastTick = watch.ElapsedMilliseconds;
         }
 
         public static void Stop(string name) {
@@ -93,8 +92,8 @@ namespace HugeLauncher.Ui {
         private static void OnRendering(object sender, EventArgs e) {
             long now = watch.ElapsedMilliseconds;
             double deltaT = (now - lastTick) * ThemeManager.Speed;
+            if (deltaT < 2) return;   // 不到 2ms 的时间留给下一帧
             lastTick = now;
-            if (deltaT < 2) return;
             if (deltaT > 250) deltaT = 250;
             List<string> finishedGroups = new List<string>();
             foreach (KeyValuePair<string, List<AniData>> kv in new List<KeyValuePair<string, List<AniData>>>(groups)) {
@@ -146,14 +145,29 @@ namespace HugeLauncher.Ui {
             return Aa(delegate(double d) { el.Opacity += d; }, delta, ms, ease ?? new AniEaseOutFluent(2), delay, after);
         }
         public static TranslateTransform Ts(UIElement el) {
-            TranslateTransform t = el.RenderTransform as TranslateTransform;
-            if (t == null) { t = new TranslateTransform(); el.RenderTransform = t; }
+            TranslateTransform t = Part<TranslateTransform>(el);
+            if (t == null) { t = new TranslateTransform(); Attach(el, t); }
             return t;
         }
         public static ScaleTransform Sc(UIElement el) {
-            ScaleTransform s = el.RenderTransform as ScaleTransform;
-            if (s == null) { s = new ScaleTransform(1, 1); el.RenderTransform = s; el.RenderTransformOrigin = new Point(0.5, 0.5); }
+            ScaleTransform s = Part<ScaleTransform>(el);
+            if (s == null) { s = new ScaleTransform(1, 1); Attach(el, s); el.RenderTransformOrigin = new Point(0.5, 0.5); }
             return s;
+        }
+        // 元素现有变换里（单个或 TransformGroup 中）的指定类型
+        private static T Part<T>(UIElement el) where T : Transform {
+            TransformGroup g = el.RenderTransform as TransformGroup;
+            if (g == null) return el.RenderTransform as T;
+            foreach (Transform x in g.Children) if (x is T) return (T)x;
+            return null;
+        }
+        // 挂上新变换；已有位移 / 缩放时合成 TransformGroup（缩放在前），不把正在动画的那个摘掉
+        private static void Attach(UIElement el, Transform t) {
+            Transform old = el.RenderTransform;
+            TransformGroup g = old as TransformGroup;
+            if (g == null && (old is TranslateTransform || old is ScaleTransform)) { g = new TransformGroup(); g.Children.Add(old); el.RenderTransform = g; }
+            if (g == null) el.RenderTransform = t;
+            else g.Children.Insert(t is ScaleTransform ? 0 : g.Children.Count, t);
         }
         public static AniData AaX(UIElement el, double delta, int ms, AniEase ease, int delay = 0, bool after = false) {
             TranslateTransform t = Ts(el);

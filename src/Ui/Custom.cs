@@ -48,7 +48,7 @@ namespace HugeLauncher.Ui
             FontSize = 12;
             MinHeight = 30;
             MaxDropDownHeight = 320;
-            ThemeManager.GlassChanged += delegate { Background = FaceBrushForMode(); };
+            ThemeManager.SubscribeWhileLoaded(this, delegate { Background = FaceBrushForMode(); }, null);
         }
 
         // glass: a translucent face (alpha 150); solid Input when glass is off

@@ -63,7 +63,7 @@ namespace HugeLauncher.Ui
             this.MouseLeave += OnMouseLeave;
             this.MouseLeftButtonDown += OnDown;
             this.MouseLeftButtonUp += OnUp;
-            ThemeManager.GlassChanged += delegate { BuildFace(); };
+            ThemeManager.SubscribeWhileLoaded(this, delegate { BuildFace(); }, null);
         }
 
         // 玻璃外观下的填充色：按钮默认色更透明，其他颜色半透明。
@@ -239,9 +239,9 @@ namespace HugeLauncher.Ui
 
         void OnMouseLeave(object sender, MouseEventArgs e)
         {
-            if (!enabledFlag || isChecked) return;
-            Ani.Start(aniKey + "c", Ani.AaColor(bgBrush, FaceColor(normalBg), 200, 0, false), Ani.AaColor(fgBrush, normalFg, 200, 0, false));
-            if (Glass.On) SpringEngine.Go(pressSpring, 1.0, ApplyPressSpring);
+            if (!enabledFlag) return;
+            if (!isChecked) Ani.Start(aniKey + "c", Ani.AaColor(bgBrush, FaceColor(normalBg), 200, 0, false), Ani.AaColor(fgBrush, normalFg, 200, 0, false));
+            if (Glass.On) SpringEngine.Go(pressSpring, 1.0, ApplyPressSpring);   // 刚点成选中的也从悬停放大回弹
         }
 
         void OnDown(object sender, MouseButtonEventArgs e)
@@ -322,7 +322,7 @@ namespace HugeLauncher.Ui
             BuildFace();
             this.Cursor = Cursors.Hand;
             this.MouseLeftButtonUp += OnClick;
-            ThemeManager.GlassChanged += delegate { BuildFace(); };
+            ThemeManager.SubscribeWhileLoaded(this, delegate { BuildFace(); }, null);
         }
 
         void BuildFace()

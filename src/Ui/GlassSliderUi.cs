@@ -152,7 +152,6 @@ namespace HugeLauncher.Ui
                 Color c = ThemeManager.CurrentColor;
                 fillBrush.Color = Glass.On ? Color.FromArgb(215, c.R, c.G, c.B) : c;
             };
-            ThemeManager.ColorChanged += recolor;
 
             thumb = new Border();
             thumb.Width = ThumbD;
@@ -179,10 +178,10 @@ namespace HugeLauncher.Ui
             canvas.Children.Add(fill);
             thumbLayer.Children.Add(thumb);
             Content = host;
-            ThemeManager.GlassChanged += (s, e) =>
+            ThemeManager.SubscribeWhileLoaded(this, (s, e) =>
             {
                 BuildFace();
-            };
+            }, recolor);
             SizeChanged += (s, e) =>
             {
                 LayoutFace();

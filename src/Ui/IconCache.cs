@@ -44,8 +44,11 @@ namespace HugeLauncher.Ui
                     var req = (HttpWebRequest)WebRequest.Create(url);
                     req.Timeout = 30000;
                     req.UserAgent = "AlroRex/3.0";
+                    string part = dest + ".part";   // 下完再改名，断在半路的不会被当成图标
                     using (var resp = req.GetResponse()) using (var s = resp.GetResponseStream())
-                    using (var fs = new FileStream(dest, FileMode.Create)) s.CopyTo(fs);
+                    using (var fs = new FileStream(part, FileMode.Create)) s.CopyTo(fs);
+                    if (File.Exists(dest)) File.Delete(dest);
+                    File.Move(part, dest);
                     lock (ready) ready[url] = dest;
                     if (onReady != null) onReady(url, dest);
                 }

@@ -85,6 +85,7 @@ namespace HugeLauncher.Ui
                 back.CornerRadius = new CornerRadius(6);
                 back.BorderThickness = new Thickness(0);
                 indicator.Visibility = Visibility.Visible;
+                indicator.Height = isSelected ? 16 : 0;   // 玻璃模式下切换的选中不走指示条动画，这里补上
             }
             Ani.Start(aniKey + "h", Ani.AaColor(backBrush, isSelected && !Glass.On ? SelectedColor() : Colors.Transparent, 120));
         }

@@ -271,7 +271,7 @@ namespace HugeLauncher.Ui {
       double np = curPitch + (targetPitch - curPitch) * k;
       if (Math.Abs(ny - targetYaw) < 0.05) ny = targetYaw; // 微小残差は切り捨て（CPU低減）
       if (Math.Abs(np - targetPitch) < 0.05) np = targetPitch;
-      bool same = (ny == curYaw && np == curPitch && swingP < 0);
+      bool same = (ny == curYaw && np == curPitch && swingP < 0 && Math.Abs(WrapDeg(curYaw - curBody)) <= 50.05); // 体の追従が残っていれば続ける
       if (same) { if (mirrorDirty) RenderMirror(0); return; }
       curYaw = ny; curPitch = np;
 
@@ -520,12 +520,12 @@ namespace HugeLauncher.Ui {
         g.Clear(System.Drawing.Color.Transparent);
         Box(g, 0, 0, 8, 8, 8, hair, hair, hair, hair, hair, hair); // 頭
         FaceRect(g, 8, 8, 8, 8, skin);                              // 正面: 顔
-        g.FillRectangle(new SolidBrush(hair), 8, 8, 8, 2);          // 髪（上から 2px）
+        FaceRect(g, 8, 8, 8, 2, hair);                              // 髪（上から 2px）
         // 目
-        g.FillRectangle(new SolidBrush(System.Drawing.Color.White), 9, 12, 2, 1);
-        g.FillRectangle(new SolidBrush(System.Drawing.Color.White), 13, 12, 2, 1);
-        g.FillRectangle(new SolidBrush(System.Drawing.Color.FromArgb(74, 58, 140)), 10, 12, 1, 1);
-        g.FillRectangle(new SolidBrush(System.Drawing.Color.FromArgb(74, 58, 140)), 13, 12, 1, 1);
+        FaceRect(g, 9, 12, 2, 1, System.Drawing.Color.White);
+        FaceRect(g, 13, 12, 2, 1, System.Drawing.Color.White);
+        FaceRect(g, 10, 12, 1, 1, System.Drawing.Color.FromArgb(74, 58, 140));
+        FaceRect(g, 13, 12, 1, 1, System.Drawing.Color.FromArgb(74, 58, 140));
         Box(g, 16, 16, 8, 12, 4, shirt, shirt, shirt, shirt, shirt, shirt); // 胴
         Limb(g, 40, 16, shirt, skin);                               // 右腕
         Limb(g, 32, 48, shirt, skin);                               // 左腕
@@ -534,10 +534,11 @@ namespace HugeLauncher.Ui {
       }
       using (var ms = new MemoryStream()) {
         bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+        bmp.Dispose();
         return LoadPng(ms.ToArray());
       }
     }
-    private static void FaceRect(Graphics g, int x, int y, int w, int h, System.Drawing.Color c) { g.FillRectangle(new SolidBrush(c), x, y, w, h); }
+    private static void FaceRect(Graphics g, int x, int y, int w, int h, System.Drawing.Color c) { using (var b = new SolidBrush(c)) g.FillRectangle(b, x, y, w, h); }
     private static void Box(Graphics g, int tx, int ty, int w, int h, int d, System.Drawing.Color front, System.Drawing.Color back, System.Drawing.Color west, System.Drawing.Color east, System.Drawing.Color top, System.Drawing.Color bottom) {
       FaceRect(g, tx + d, ty + d, w, h, front);
       FaceRect(g, tx + 2 * d + w, ty + d, w, h, back);
@@ -556,13 +557,13 @@ namespace HugeLauncher.Ui {
         else if (face == 2) { faceTx = tx; faceW = 4; } // 西面
         else if (face == 3) { faceTx = tx + 8; faceW = 4; } // 東面
         else break;
-        g.FillRectangle(new SolidBrush(sleeve), faceTx, faceTy, faceW, 4);
+        FaceRect(g, faceTx, faceTy, faceW, 4, sleeve);
       }
     }
     private static void Leg(Graphics g, int tx, int ty, System.Drawing.Color pants, System.Drawing.Color shoe) {
       Box(g, tx, ty, 4, 12, 4, pants, pants, pants, pants, pants, shoe);
       int[] sx = { tx + 4, tx + 12, tx + 0, tx + 8 };
-      for (int i = 0; i < 4; i++) g.FillRectangle(new SolidBrush(shoe), sx[i], ty + 14, 4, 2);
+      for (int i = 0; i < 4; i++) FaceRect(g, sx[i], ty + 14, 4, 2, shoe);
     }
   }
 }

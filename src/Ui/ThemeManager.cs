@@ -26,6 +26,28 @@ namespace HugeLauncher.Ui
 
         public static event EventHandler ColorChanged;
 
+        // 控件订阅主题事件：在界面上时挂着，卸下即退订（静态事件不再把控件留在内存里）；
+        // 重新装上时再订阅，并补上卸下期间错过的玻璃 / 主题色切换。
+        public static void SubscribeWhileLoaded(FrameworkElement el, EventHandler onGlass, EventHandler onColor)
+        {
+            GlassChanged += onGlass; ColorChanged += onColor;
+            bool away = false, awayGlass = false;
+            Color awayColor = CurrentColor;
+            el.Unloaded += delegate
+            {
+                GlassChanged -= onGlass; ColorChanged -= onColor;
+                away = true; awayGlass = Glass.On; awayColor = CurrentColor;
+            };
+            el.Loaded += delegate
+            {
+                if (!away) return;
+                away = false;
+                GlassChanged += onGlass; ColorChanged += onColor;
+                if (onGlass != null && awayGlass != Glass.On) onGlass(null, EventArgs.Empty);
+                if (onColor != null && awayColor != CurrentColor) onColor(null, EventArgs.Empty);
+            };
+        }
+
         public static bool IsValidHex(string s)
         {
             if (string.IsNullOrEmpty(s) || s.Length != 7 || s[0] != '#') return false;

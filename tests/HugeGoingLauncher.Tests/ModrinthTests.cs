@@ -1,6 +1,11 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using HugeLauncher;
+using HugeLauncher.Ui;
 using Xunit;
 
 namespace HugeGoingLauncher.Tests
@@ -63,6 +68,31 @@ namespace HugeGoingLauncher.Tests
             Stubs.NewRoot();
             var ex = Assert.Throws<HglException>(() => Modrinth.InstallModpack("adventure", null, e => { }));
             Assert.Contains("1.20.1", ex.Message);
+        }
+
+        [Fact]
+        public void IconCutOffMidDownloadIsNotKept()
+        {
+            Stubs.NewRoot();
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port + "/icon.png";
+            var serve = new Thread(() =>
+            {
+                using (var c = server.AcceptTcpClient())
+                {
+                    var st = c.GetStream();
+                    st.Read(new byte[4096], 0, 4096);
+                    byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n3e8\r\n0123456789");
+                    st.Write(reply, 0, reply.Length);   // 1000 字节的块只发了 10 字节就断开
+                }
+                server.Stop();
+            });
+            serve.Start();
+            Assert.Null(IconCache.Get(url, null));
+            serve.Join();
+            Thread.Sleep(1000);
+            Assert.Null(IconCache.Get(url, null));   // 断在半路的文件不算图标
         }
     }
 }

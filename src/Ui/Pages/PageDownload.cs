@@ -68,6 +68,7 @@ namespace HugeLauncher.Ui.Pages
         private List<Modrinth.SearchHit> allResults;
         private int shownCount;
         private bool loading;
+        private int searchSeq;
         public bool AiResultsReady
         {
             get { return !loading && searchedOnce; }
@@ -253,7 +254,7 @@ namespace HugeLauncher.Ui.Pages
 
         private void StartSearch()
         {
-            if (loading) return;
+            int seq = ++searchSeq;   // 加载中再搜：以最新一次为准
             loading = true;
             string q = (searchBox.Text ?? "").Trim();
             string v = SelectedGameVersion();
@@ -266,6 +267,7 @@ namespace HugeLauncher.Ui.Pages
                 catch (Exception ex) { err = ex; }
                 Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(delegate
                 {
+                    if (seq != searchSeq) return;   // 已有更新的搜索，丢掉旧结果
                     loading = false;
                     searchedOnce = true;
                     if (err != null)
